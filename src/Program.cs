@@ -148,9 +148,12 @@ namespace PrintJobConsole
 
             foreach (ManagementObject record in searcher.Get())
             {
-                // This ends up holding the TimeGenerated of the last record in enumeration order.
+                // This ends up holding the newest TimeGenerated, whatever the enumeration order.
                 // It is stored as the next LastRecord only after the import succeeds.
-                lastTime = record["TimeGenerated"].ToString();
+                if (String.CompareOrdinal(record["TimeGenerated"].ToString(), lastTime) > 0)
+                {
+                    lastTime = record["TimeGenerated"].ToString();
+                }
 
                 DataRow myRow;
                 myRow = myTable.NewRow();
@@ -197,68 +200,75 @@ namespace PrintJobConsole
                     String[] velikost = new String[] { "Size in bytes:" };
                     String[] pages = new String[] { "Pages printed:" };
 
-                    // The message is cut at fixed phrases, in order: "owned by", "was printed on",
-                    // "through port", "Size in bytes:", "Pages printed:". If a message lacks any
-                    // of them, the array index after it throws, and the whole run stops before the
-                    // database step.
-                    String[] array = mys.Split(vlastnik, StringSplitOptions.None);
-                    int pocetArr = 2;
+                    try
+                    {
+                        // The message is cut at fixed phrases, in order: "owned by", "was printed on",
+                        // "through port", "Size in bytes:", "Pages printed:". If a message lacks any
+                        // of them, the array index after it throws, and that message is skipped and not
+                        // counted.
+                        String[] array = mys.Split(vlastnik, StringSplitOptions.None);
+                        int pocetArr = 2;
 
 
-                    string s1 = array[0];
-                    string z1 = ",";
-                    string z2 = ".";
+                        string s1 = array[0];
+                        string z1 = ",";
+                        string z2 = ".";
 
-                    char[] split1 = z1.ToCharArray();
-                    char[] split = z2.ToCharArray();
-                    // The limit of 2 splits only at the first comma, so a document name that
-                    // contains commas stays in one piece.
-                    string[] array3 = s1.Split(split1, pocetArr);
+                        char[] split1 = z1.ToCharArray();
+                        char[] split = z2.ToCharArray();
+                        // The limit of 2 splits only at the first comma, so a document name that
+                        // contains commas stays in one piece.
+                        string[] array3 = s1.Split(split1, pocetArr);
 
-                    String[] array2 = array[1].Split(tiskovy, StringSplitOptions.None);
-                    String[] array4 = array2[1].Split(port, StringSplitOptions.None);
-                    String[] array5 = array4[1].Split(velikost, StringSplitOptions.None);
-                    String[] array6 = array5[1].Split(pages, StringSplitOptions.None);
-                    // Only the text before the first dot after "Pages printed:" is kept as the
-                    // page count.
-                    String[] array7 = array6[1].Split(split, pocetArr);
-                    string cas1 = myRow[4].ToString();
-                    String rok, mesic, den, hod, min, sek;
-                    // TimeGenerated is in WMI datetime form, with yyyyMMddHHmmss in the first 14
-                    // characters. The fractional seconds and time offset after them are dropped.
-                    rok = cas1.Substring(0, 4);
-                    mesic = cas1.Substring(4, 2);
-                    den = cas1.Substring(6, 2);
-                    hod = cas1.Substring(8, 2);
-                    min = cas1.Substring(10, 2);
-                    sek = cas1.Substring(12, 2);
-                    String timestamp = rok + "-" + mesic + "-" + den + " " + hod + ":" + min + ":" + sek;
-                    DateTime cas3 = DateTime.ParseExact(
-                                               timestamp,
-                                               "yyyy-MM-dd HH:mm:ss",
-                                               null);
-                    timestamp = cas3.ToString("yyyy-dd-MM HH:mm:ss");
-                    string localuser = array3[1].Trim();
-                    string iddoc = array2[0].Trim();
-                    string owner = array6[0].Replace(".", "").Trim();
-                    string sizeprint = array7[0].Trim();
-                    string nameprint = array4[0].Trim();
+                        String[] array2 = array[1].Split(tiskovy, StringSplitOptions.None);
+                        String[] array4 = array2[1].Split(port, StringSplitOptions.None);
+                        String[] array5 = array4[1].Split(velikost, StringSplitOptions.None);
+                        String[] array6 = array5[1].Split(pages, StringSplitOptions.None);
+                        // Only the text before the first dot after "Pages printed:" is kept as the
+                        // page count.
+                        String[] array7 = array6[1].Split(split, pocetArr);
+                        string cas1 = myRow[4].ToString();
+                        String rok, mesic, den, hod, min, sek;
+                        // TimeGenerated is in WMI datetime form, with yyyyMMddHHmmss in the first 14
+                        // characters. The fractional seconds and time offset after them are dropped.
+                        rok = cas1.Substring(0, 4);
+                        mesic = cas1.Substring(4, 2);
+                        den = cas1.Substring(6, 2);
+                        hod = cas1.Substring(8, 2);
+                        min = cas1.Substring(10, 2);
+                        sek = cas1.Substring(12, 2);
+                        String timestamp = rok + "-" + mesic + "-" + den + " " + hod + ":" + min + ":" + sek;
+                        DateTime cas3 = DateTime.ParseExact(
+                                                   timestamp,
+                                                   "yyyy-MM-dd HH:mm:ss",
+                                                   null);
+                        timestamp = cas3.ToString("yyyy-dd-MM HH:mm:ss");
+                        string localuser = array3[1].Trim();
+                        string iddoc = array2[0].Trim();
+                        string owner = array6[0].Replace(".", "").Trim();
+                        string sizeprint = array7[0].Trim();
+                        string nameprint = array4[0].Trim();
 
-                    // Field order must match the column order of the target table, because the
-                    // INSERT lists no column names.
-                    zaznamy.Add(new object[] { myRow["RecordNumber"].ToString(), timestamp, iddoc, localuser, sizeprint, owner, nameprint });
-                    _stav =
-                    "INSERT INTO " + setTabName + "  VALUES ('" + myRow["RecordNumber"] + "','"
-                                    + timestamp
-                                    + "','" + iddoc
-                                    + "','" + localuser
-                                    + "','" + sizeprint
-                                    + "','" + owner
-                                    + "','" + nameprint
-                                    + "');";
+                        // Field order must match the column order of the target table, because the
+                        // INSERT lists no column names.
+                        zaznamy.Add(new object[] { myRow["RecordNumber"].ToString(), timestamp, iddoc, localuser, sizeprint, owner, nameprint });
+                        _stav =
+                        "INSERT INTO " + setTabName + "  VALUES ('" + myRow["RecordNumber"] + "','"
+                                        + timestamp
+                                        + "','" + iddoc
+                                        + "','" + localuser
+                                        + "','" + sizeprint
+                                        + "','" + owner
+                                        + "','" + nameprint
+                                        + "');";
 
 
-                    Console.WriteLine(_stav);
+                        Console.WriteLine(_stav);
+                    }
+                    catch (IndexOutOfRangeException)
+                    {
+                        _celkemnovych--;
+                    }
 
 
 

@@ -65,11 +65,15 @@ run
 check "after an import error the event is read again" same "$(rows)" "105|2026-11-12 08:00:00|jnovak|Memo.txt|2|900|HP LaserJet 4250"
 check "after an import error LastRecord moves on" same "$(setting LastRecord)" 20261211080000.000000+000
 
-# a print job message without "through port" stops the run before the database
+# newest first, as the event log hands them out: a print job message without "through port" is
+# skipped and not counted, the other is imported, and LastRecord is the newest event's time
+event 107 10 20261211100000.000000+000 "Document 16, Plan.txt owned by jnovak was printed on HP LaserJet 4250 through port USB001. Size in bytes: 300. Pages printed: 4."
 event 106 10 20261211090000.000000+000 "Document 15, Notes.txt owned by jnovak was printed on HP LaserJet 4250. Size in bytes: 100. Pages printed: 1."
 run
-check "a broken message writes no rows" same "$(rows)" "105|2026-11-12 08:00:00|jnovak|Memo.txt|2|900|HP LaserJet 4250"
-check "a broken message keeps LastRecord" same "$(setting LastRecord)" 20261211080000.000000+000
+check "a broken message is skipped and not counted" has "Import print jobs to database... (1)"
+check "a broken message does not stop the others" same "$(rows)" "105|2026-11-12 08:00:00|jnovak|Memo.txt|2|900|HP LaserJet 4250
+107|2026-11-12 10:00:00|jnovak|Plan.txt|4|300|HP LaserJet 4250"
+check "newest first stores the newest event's time" same "$(setting LastRecord)" 20261211100000.000000+000
 
 echo "$passed passed, $failed failed"
 [ "$failed" -eq 0 ]
