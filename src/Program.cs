@@ -286,20 +286,26 @@ namespace PrintJobConsole
             {
                 try
                 {
-                    SqlConnection connection = new SqlConnection(SQL_String);
-                    connection.Open();
-                    // All inserts go over one open connection. If any insert fails, the rest are
-                    // skipped and control jumps to the catch.
-                    foreach (object[] zaznam in zaznamy)
+                    using (SqlConnection connection = new SqlConnection(SQL_String))
                     {
-                        SqlCommand command = new SqlCommand("INSERT INTO " + setTabName + "  VALUES (@p0,@p1,@p2,@p3,@p4,@p5,@p6)", connection);
-                        for (int p = 0; p < zaznam.Length; p++)
+                        connection.Open();
+                        SqlTransaction transakce = connection.BeginTransaction();
+                        // All inserts go over one open connection in one transaction. If any insert
+                        // fails, the rest are skipped, none is kept, and control jumps to the catch.
+                        foreach (object[] zaznam in zaznamy)
                         {
-                            command.Parameters.AddWithValue("@p" + p, zaznam[p]);
+                            using (SqlCommand command = new SqlCommand("INSERT INTO " + setTabName + "  VALUES (@p0,@p1,@p2,@p3,@p4,@p5,@p6)", connection, transakce))
+                            {
+                                for (int p = 0; p < zaznam.Length; p++)
+                                {
+                                    command.Parameters.AddWithValue("@p" + p, zaznam[p]);
+                                }
+                                command.ExecuteNonQuery();
+                            }
                         }
-                        command.ExecuteNonQuery();
+                        transakce.Commit();
+                        connection.Close();
                     }
-                    connection.Close();
                     Console.WriteLine("=================================");
                     Console.WriteLine("Import print jobs to database... (" + _celkemnovych + ")");
                     // LastRecord is written only after every insert has succeeded. A failed import

@@ -1,7 +1,8 @@
 // Stand-in for SQL Server: listens on 127.0.0.1 (port from the first argument, default 1433),
-// answers the part of TDS 7.4 that the program's SqlClient sends (prelogin, login, one
-// sp_executesql call per statement) and runs each statement with its parameters through SQLite on
-// the file <database>.db in the working directory. Any login is accepted.
+// answers the part of TDS 7.4 that the program's SqlClient sends (prelogin, login, begin, commit
+// and rollback of a transaction, one sp_executesql call per statement) and runs each statement with
+// its parameters through SQLite on the file <database>.db in the working directory, over one
+// SQLite connection a client. Any login is accepted.
 using System;
 using System.IO;
 using System.Net;
@@ -27,10 +28,10 @@ namespace SqlServerStandIn
 
         static void Serve(TcpClient client)
         {
+            SqliteConnection connection = null;
             using (client)
             {
                 NetworkStream stream = client.GetStream();
-                string database = "";
                 byte type;
                 byte[] message;
                 while ((message = Read(stream, out type)) != null)
@@ -44,14 +45,28 @@ namespace SqlServerStandIn
                     }
                     else if (type == 0x10)
                     {
-                        database = Encoding.Unicode.GetString(message, BitConverter.ToUInt16(message, 68), 2 * BitConverter.ToUInt16(message, 70));
+                        string database = Encoding.Unicode.GetString(message, BitConverter.ToUInt16(message, 68), 2 * BitConverter.ToUInt16(message, 70));
+                        connection = new SqliteConnection("Data Source=" + database + ".db");
+                        connection.Open();
                         // ENVCHANGE collation, LOGINACK for TDS 7.4
                         writer.Write(new byte[] { 0xE3, 0x08, 0x00, 0x07, 0x05, 0x09, 0x04, 0xD0, 0x00, 0x34, 0x00, 0xAD, 0x0A, 0x00, 0x01, 0x74, 0x00, 0x00, 0x04, 0x00, 0x00, 0x00, 0x00, 0x00 });
                         WriteDone(writer, 0, 0);
                     }
                     else if (type == 0x03)
                     {
-                        Execute(database, message, writer);
+                        Execute(connection, message, writer);
+                    }
+                    else if (type == 0x0E)
+                    {
+                        // after ALL_HEADERS: request 5 begins, 7 commits, 8 rolls back; answered
+                        // with ENVCHANGE 8, 9 or 10 and the transaction descriptor 1
+                        ushort request = BitConverter.ToUInt16(message, BitConverter.ToInt32(message, 0));
+                        SqliteCommand command = connection.CreateCommand();
+                        command.CommandText = request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : "ROLLBACK";
+                        command.ExecuteNonQuery();
+                        writer.Write(new byte[] { 0xE3, 0x0B, 0x00, (byte)(request == 5 ? 8 : request + 2) });
+                        writer.Write(request == 5 ? new byte[] { 0x08, 0x01, 0, 0, 0, 0, 0, 0, 0, 0x00 } : new byte[] { 0x00, 0x08, 0x01, 0, 0, 0, 0, 0, 0, 0 });
+                        WriteDone(writer, 0, 0);
                     }
                     byte[] packet = new byte[8 + tokens.Length];
                     packet[0] = 0x04;
@@ -63,6 +78,7 @@ namespace SqlServerStandIn
                     stream.Write(packet);
                 }
             }
+            connection?.Dispose();
         }
 
         static byte[] Read(Stream stream, out byte type)
@@ -85,48 +101,44 @@ namespace SqlServerStandIn
             return message.ToArray();
         }
 
-        static void Execute(string database, byte[] rpc, BinaryWriter writer)
+        static void Execute(SqliteConnection connection, byte[] rpc, BinaryWriter writer)
         {
             // after ALL_HEADERS: 0xFFFF, procedure id (sp_executesql), option flags
             int at = BitConverter.ToInt32(rpc, 0) + 6;
-            using (SqliteConnection connection = new SqliteConnection("Data Source=" + database + ".db"))
+            SqliteCommand command = connection.CreateCommand();
+            // each parameter: name, status, NVARCHAR type, max length, collation, length, text
+            for (int i = 0; at < rpc.Length; i++)
             {
-                SqliteCommand command = connection.CreateCommand();
-                // each parameter: name, status, NVARCHAR type, max length, collation, length, text
-                for (int i = 0; at < rpc.Length; i++)
+                string name = Encoding.Unicode.GetString(rpc, at + 1, 2 * rpc[at]);
+                at += 1 + 2 * rpc[at] + 9;
+                int length = BitConverter.ToUInt16(rpc, at);
+                string value = Encoding.Unicode.GetString(rpc, at + 2, length);
+                at += 2 + length;
+                if (i == 0)
                 {
-                    string name = Encoding.Unicode.GetString(rpc, at + 1, 2 * rpc[at]);
-                    at += 1 + 2 * rpc[at] + 9;
-                    int length = BitConverter.ToUInt16(rpc, at);
-                    string value = Encoding.Unicode.GetString(rpc, at + 2, length);
-                    at += 2 + length;
-                    if (i == 0)
-                    {
-                        command.CommandText = value;
-                    }
-                    else if (i > 1)
-                    {
-                        command.Parameters.AddWithValue(name, value);
-                    }
+                    command.CommandText = value;
                 }
-                try
+                else if (i > 1)
                 {
-                    connection.Open();
-                    WriteDone(writer, 0x10, command.ExecuteNonQuery());
+                    command.Parameters.AddWithValue(name, value);
                 }
-                catch (SqliteException e)
-                {
-                    writer.Write((byte)0xAA);
-                    writer.Write((ushort)(14 + 2 * e.Message.Length));
-                    writer.Write(50000);
-                    writer.Write((byte)1);
-                    writer.Write((byte)16);
-                    writer.Write((ushort)e.Message.Length);
-                    writer.Write(Encoding.Unicode.GetBytes(e.Message));
-                    writer.Write((ushort)0);
-                    writer.Write(1);
-                    WriteDone(writer, 0x02, 0);
-                }
+            }
+            try
+            {
+                WriteDone(writer, 0x10, command.ExecuteNonQuery());
+            }
+            catch (SqliteException e)
+            {
+                writer.Write((byte)0xAA);
+                writer.Write((ushort)(14 + 2 * e.Message.Length));
+                writer.Write(50000);
+                writer.Write((byte)1);
+                writer.Write((byte)16);
+                writer.Write((ushort)e.Message.Length);
+                writer.Write(Encoding.Unicode.GetBytes(e.Message));
+                writer.Write((ushort)0);
+                writer.Write(1);
+                WriteDone(writer, 0x02, 0);
             }
         }
 

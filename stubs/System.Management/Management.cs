@@ -1,7 +1,7 @@
 // Stand-in for WMI (System.Management) on machines without Windows. A WQL query on
 // Win32_NTLogEvent is answered from the tab-separated event log named by WMI_EVENTLOG, one event
-// a line, in the order the query returns them: RecordNumber, EventCode, EventIdentifier, TimeGenerated (WMI datetime),
-// User, Message.
+// a line, in the order the query returns them: RecordNumber, EventCode, EventIdentifier,
+// TimeGenerated (WMI datetime), User, Message.
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
