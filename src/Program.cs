@@ -280,8 +280,9 @@ namespace PrintJobConsole
 
             }
 
-            // novyzaznam is set only when at least one print job was parsed. When there are none,
-            // the database is never contacted and LastRecord stays unchanged.
+            // novyzaznam is set only when at least one message starting with "Document" was read,
+            // even one that was skipped. When there are none, the database is never contacted and
+            // LastRecord stays unchanged.
             if (novyzaznam)
             {
                 try
