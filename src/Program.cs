@@ -243,22 +243,22 @@ namespace PrintJobConsole
                                                    "yyyy-MM-dd HH:mm:ss",
                                                    null);
                         timestamp = cas3.ToString("yyyy-dd-MM HH:mm:ss");
-                        string localuser = array3[1].Trim();
-                        string iddoc = array2[0].Trim();
-                        string owner = array6[0].Replace(".", "").Trim();
-                        string sizeprint = array7[0].Trim();
+                        string namedoc = array3[1].Trim();
+                        string owner = array2[0].Trim();
+                        string size = array6[0].Replace(".", "").Trim();
+                        string pagecount = array7[0].Trim();
                         string nameprint = array4[0].Trim();
 
                         // Field order must match the column order of the target table, because the
                         // INSERT lists no column names.
-                        zaznamy.Add(new object[] { myRow["RecordNumber"].ToString(), timestamp, iddoc, localuser, sizeprint, owner, nameprint });
+                        zaznamy.Add(new object[] { myRow["RecordNumber"].ToString(), timestamp, owner, namedoc, pagecount, size, nameprint });
                         _stav =
                         "INSERT INTO " + setTabName + "  VALUES ('" + myRow["RecordNumber"] + "','"
                                         + timestamp
-                                        + "','" + iddoc
-                                        + "','" + localuser
-                                        + "','" + sizeprint
                                         + "','" + owner
+                                        + "','" + namedoc
+                                        + "','" + pagecount
+                                        + "','" + size
                                         + "','" + nameprint
                                         + "');";
 
