@@ -166,7 +166,7 @@ namespace PrintJobConsole
                 myTable.Rows.Add(myRow);
             }
             #region vyhledani dat
-            int numRows = (myTable.Rows.Count);
+            int numRows = myTable.Rows.Count;
             for (int i = 0; i < numRows; i++)
             {
                 DataRow myRow;
@@ -210,15 +210,11 @@ namespace PrintJobConsole
                         int pocetArr = 2;
 
 
-                        string s1 = array[0];
-                        string z1 = ",";
-                        string z2 = ".";
-
-                        char[] split1 = z1.ToCharArray();
-                        char[] split = z2.ToCharArray();
+                        char[] split1 = ",".ToCharArray();
+                        char[] split = ".".ToCharArray();
                         // The limit of 2 splits only at the first comma, so a document name that
                         // contains commas stays in one piece.
-                        string[] array3 = s1.Split(split1, pocetArr);
+                        string[] array3 = array[0].Split(split1, pocetArr);
 
                         String[] array2 = array[1].Split(tiskovy, StringSplitOptions.None);
                         String[] array4 = array2[1].Split(port, StringSplitOptions.None);
